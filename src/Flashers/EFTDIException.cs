@@ -1,0 +1,8 @@
+using System;
+using System.Net.NetworkInformation;
+
+namespace ZennoRix.Flashers {
+	public class EFTDIException : System.Exception {
+		
+	}
+}

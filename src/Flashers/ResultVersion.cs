@@ -1,0 +1,7 @@
+using ZennoRix.Tools;
+
+namespace ZennoRix.Flashers {
+	public class ResultVersion {
+		public FlashVer version;
+	}
+}

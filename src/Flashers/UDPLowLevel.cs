@@ -1,0 +1,44 @@
+using ZennoRix.Communication;
+using ZennoRix.Flashers;
+using FlashErrors;
+using WrvQbIhTKO4hpWEAUg;
+
+namespace UdpFlashLinks {
+	class UdpFlashLink:CommChannel {
+		private readonly CommUDP _comm;
+		private readonly System.Net.IPAddress _IPAddress;
+
+		public UdpFlashLink(System.Net.IPAddress address) {
+			_comm = new CommUDP();
+			_IPAddress = address;
+		}
+
+		public bool Connect() {
+			return _comm.open(_IPAddress.ToString(), 5002);
+		}
+
+		public void Disconnect() {
+			_comm.close();
+		}
+
+		public void Send(byte[] data) {
+			_comm.send(data);
+		}
+
+		public byte[] Receive(int timeout) {
+			_comm.read_timeout = timeout;
+			try {
+				byte[] rx_buf = (byte[]) _comm.read();
+				if(rx_buf!=null) {
+					return rx_buf;
+				} else
+					throw new FlasherFailure();
+			} catch(CommTimeoutException) {
+				throw new FlasherFailure();
+			} catch(CommException e) {
+				throw new FlasherException(e.ToString());
+			}
+		}
+
+	}
+}

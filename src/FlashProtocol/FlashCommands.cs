@@ -19,26 +19,26 @@ namespace FlashProtocol
 
         private static string LookupText(int id)
         {
-            return (string)ResourceHost.StringResources.TvuTwurIvP(id);
+            return (string)ResourceHost.StringResources.GetString(id);
         }
 
         // Methods
-        public byte[] BuildStartCommand(DevDescr dd)
+        public byte[] GetStartPacket(DevDescr dd)
         {
             return prepare_packet(FlashCommand.Start);
         }
 
-        public byte[] BuildWritePrepareCommand(DevDescr dd)
+        public byte[] GetWritePreparePacket(DevDescr dd)
         {
             return prepare_packet(FlashCommand.WritePrepare);
         }
 
-        public byte[] BuildVersionCommand(DevDescr dd)
+        public byte[] GetVersionPacket(DevDescr dd)
         {
             return prepare_packet(FlashCommand.Version);
         }
 
-        public byte[] BuildWriteCommand(DevDescr dd, byte[] buf, uint start_offset, int length, bool isLast)
+        public byte[] BuildWritePacket(DevDescr dd, byte[] buf, uint start_offset, int length, bool isLast)
         {
             int packet_length;
             uint crc;

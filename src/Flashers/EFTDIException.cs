@@ -3,6 +3,7 @@ using System.Net.NetworkInformation;
 
 namespace ZennoRix.Flashers {
 	public class EFTDIException : System.Exception {
-		
+		public EFTDIException(string message) : base(message) {
+		}
 	}
 }

@@ -6,7 +6,7 @@ using System.Net;
 using System.Net.Sockets;
 using DeviceProtocol;
 using FlashErrors;
-using WrvQbIhTKO4hpWEAUg;
+using Channels;
 
 namespace UdpDeviceLinks {
 	class UdpDeviceLink:CommChannel {
@@ -20,18 +20,18 @@ namespace UdpDeviceLinks {
 			pc = new DevicePacketChecker(dev);
 		}
 
-		public bool Connect() {
+		public bool Open() {
 			return true;
 		}
 
-		public void Disconnect() { }
+		public void Close() { }
 
-		public void Send2(byte[] data) {
+		public void Write(byte[] data) {
 			IPEndPoint RLD_Address = new IPEndPoint(IPAddress.Broadcast, 5002);
 			comm.Send(data, data.Length, RLD_Address);
 		}
 
-		public byte[] Receive2(int timeout) {
+		public byte[] Read(int timeout) {
 			DateTime available_time = DateTime.Now.AddMilliseconds(timeout);
 			int read_timeout = timeout < 150 ? timeout : 150;
 

@@ -2,7 +2,7 @@ using System;
 using ZennoRix.Devices;
 using ZennoRix.Tools;
 using ZennoRix.Flashers;
-using App.Errors;
+using FlashErrors;
 
 namespace DeviceFlashing2
 {

@@ -1,7 +1,7 @@
 using ZennoRix.Communication;
 using ZennoRix.Flashers;
 using FlashErrors;
-using WrvQbIhTKO4hpWEAUg;
+using Channels;
 
 namespace UdpFlashLinks {
 	class UdpFlashLink:CommChannel {
@@ -13,19 +13,19 @@ namespace UdpFlashLinks {
 			_IPAddress = address;
 		}
 
-		public bool Connect() {
+		public bool Open() {
 			return _comm.open(_IPAddress.ToString(), 5002);
 		}
 
-		public void Disconnect() {
+		public void Close() {
 			_comm.close();
 		}
 
-		public void Send(byte[] data) {
+		public void Write(byte[] data) {
 			_comm.send(data);
 		}
 
-		public byte[] Receive(int timeout) {
+		public byte[] Read(int timeout) {
 			_comm.read_timeout = timeout;
 			try {
 				byte[] rx_buf = (byte[]) _comm.read();

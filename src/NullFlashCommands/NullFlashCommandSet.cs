@@ -8,22 +8,22 @@ namespace NullFlashCommands
     {
 
         // Methods
-        public  byte[] BuildStartCommand(DevDescr dd)
+        public  byte[] GetStartPacket(DevDescr dd)
         {
             return null;
         }
 
-        public  byte[] BuildWritePrepareCommand(DevDescr dd)
+        public  byte[] GetWritePreparePacket(DevDescr dd)
         {
             return null;
         }
 
-        public  byte[] BuildVersionCommand(DevDescr dd)
+        public  byte[] GetVersionPacket(DevDescr dd)
         {
             return null;
         }
 
-        public  byte[] BuildWriteCommand(DevDescr dd, byte[] buf, uint start_offset, int length, bool isLast)
+        public  byte[] BuildWritePacket(DevDescr dd, byte[] buf, uint start_offset, int length, bool isLast)
         {
             return null;
         }

@@ -26,7 +26,7 @@ namespace SerialConnections
             packetChecker = new FtdiPackets.DefaultPacketChecker(descr);
         }
 
-        public bool Open2()
+        public bool Open()
         {
             try { port.Open(); }
             catch { return false; }
@@ -36,12 +36,12 @@ namespace SerialConnections
             return true;
         }
 
-        public void Close2()
+        public void Close()
         {
             port.Close();
         }
 
-        public void Write2(byte[] data)
+        public void Write(byte[] data)
         {
             port.Write(data, 0, data.Length);
         }

@@ -6,7 +6,7 @@ using kWjixYXSF5G4Cu2s9Q;
 using LL3QfcD0vb8PyDgwMh;
 using ZennoRix.Devices;
 using ZennoRix.Flashers;
-using WrvQbIhTKO4hpWEAUg;
+using Channels;
 
 namespace App.Flashing
 {
@@ -20,6 +20,9 @@ namespace App.Flashing
         private FlasherProgress progress;
         private FlasherCompleted completed;
 
+        public event FlasherProgress OnProgress { add { progress += value; } remove { progress -= value; } }
+        public event FlasherCompleted OnCompeleted { add { completed += value; } remove { completed -= value; } }
+
         public FlashWorker(DevDescr device, CommChannel channel, DeviceFlasher protocol)
         {
             this.channel = channel;
@@ -31,7 +34,7 @@ namespace App.Flashing
         {
             WriteDelegate write = new WriteDelegate(Write);
             AsyncCallback callback = new AsyncCallback(OnWriteFinished);
-            write.BeginInvoke(firmware, callback, null);
+            System.Threading.Tasks.Task.Run(() => write(firmware)).ContinueWith(task => callback(task));
         }
 
         private bool Write(byte[] firmware)
@@ -39,17 +42,17 @@ namespace App.Flashing
             FlashError result = FlashError.FE_SUCCESS;
             try
             {
-                channel.A8HwZ0FFgX();
+                channel.Open();
                 result = PrepareWrite();
                 if (result != FlashError.FE_SUCCESS)
                 {
-                    ReportCompleted(result, (string)ResourceHost.StringResources.TvuTwurIvP(0));
+                    ReportCompleted(result, (string)ResourceHost.StringResources.GetString(0));
                     return false;
                 }
                 result = WriteData(firmware);
                 if (result != FlashError.FE_SUCCESS)
                 {
-                    ReportCompleted(result, (string)ResourceHost.StringResources.TvuTwurIvP(84));
+                    ReportCompleted(result, (string)ResourceHost.StringResources.GetString(84));
                     return false;
                 }
                 result = SendStart();
@@ -70,7 +73,7 @@ namespace App.Flashing
 
         private void OnWriteFinished(IAsyncResult asyncResult)
         {
-            channel.KYpw2Bwh5x();
+            channel.Close();
         }
 
         private FlashError PrepareWrite()
@@ -140,13 +143,13 @@ namespace App.Flashing
             FlashCommand command = (FlashCommand)(protocol is FlashProtocol2 ? packet[6] : packet[0]);
             do
             {
-                channel.fI8wiwS1Nh(packet);
+                channel.Write(packet);
                 int attempts = 5;
                 int received;
                 do
                 {
                     int timeout = device.MediaType == DevMediaType.Flash && command == FlashCommand.Write ? 8000 : 1500;
-                    byte[] reply = channel.FlUwJ6julh(timeout);
+                    byte[] reply = channel.Read(timeout);
                     received = reply != null ? reply.Length : 0;
                     if (received > 0)
                     {

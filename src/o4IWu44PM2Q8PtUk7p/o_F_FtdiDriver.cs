@@ -2,7 +2,7 @@
 
 namespace FtdiDriver
 {
-	internal unsafe class FtdiDevice : CommChannel
+	internal unsafe class FtdiDevice : Channels.CommChannel
 	{
 		private FtdiDevice.DeviceHandle device;
 
@@ -124,6 +124,16 @@ namespace FtdiDriver
 			bool result = this.device.Handle != null;
 			FtdiDevice.FreeUnmanaged(intPtr);
 			return result;
+		}
+
+		public bool Open()
+		{
+			return this.OpenDevice();
+		}
+
+		public void Close()
+		{
+			this.CloseDevice();
 		}
 
 		[System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
@@ -297,13 +307,13 @@ namespace FtdiDriver
 		}
 
 		[System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
-		public byte[] ReadBuffer(int o)
+		public byte[] Read(int o)
 		{
 			return null;
 		}
 
 		[System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
-		public void WriteBuffer(byte[] o)
+		public void Write(byte[] o)
 		{
 		}
 

@@ -31,7 +31,7 @@ namespace DeviceFlashing
         {
             WriteChunkCallback fn = DownloadCode;
             AsyncCallback fncb = Complete;
-            fn.BeginInvoke(P, fncb, null);
+            System.Threading.Tasks.Task.Run(() => fn(P)).ContinueWith(task => fncb(task));
         }
         private void Complete(IAsyncResult o)
         {
@@ -54,7 +54,7 @@ namespace DeviceFlashing
                 DownloadFile(i);
                 if (!ReferenceEquals(Completed, null))
                 {
-                    ((FlasherCompleted) (Completed)).Invoke((DevDescr) (SerDev), true, null);
+                    ((FlasherCompleted) (Completed)).Invoke((DevDescr) (SerDev), FlashStatus && FlashSucc, null);
                 }
                 return true;
             }
@@ -212,7 +212,7 @@ namespace DeviceFlashing
         private bool SendData(uint Addr, byte[] Data, int Offset, int Length)
         {
             string ReceivedData = "";
-            ((FtdiDevice) (Transport)).WriteString("AT%BW0x" + Addr.ToString() + "," + Length.ToString() + "\r");
+            ((FtdiDevice) (Transport)).WriteString("AT%BW0x" + Addr.ToString("X") + "," + Length.ToString() + "\r");
             if ((ReceivedData = ReceiveString()) != ">")
             {
                 ProcessData(ReceivedData);

@@ -14,6 +14,8 @@ using UdpDeviceLinks;
 using UdpFlashLinks;
 using UsbConnections;
 using UsbDescriptorConnections;
+using Channels;
+using C9Q84RjPUdvgp1vnBn;
 
 namespace ZennoRix.Flashers
 {

@@ -1,0 +1,122 @@
+using System;
+using System.Collections.Generic;
+using System.Diagnostics;
+using System.IO;
+using System.Threading;
+using System.Threading.Tasks;
+using Xunit;
+using ZennoRix.Devices;
+using ZennoRix.Flashers;
+
+// each job through FlasherFactory as the example joins it, against the device stand-in
+public class FlashingTests : IDisposable
+{
+    readonly string dir = Directory.CreateTempSubdirectory().FullName;
+    readonly List<IDisposable> running = new List<IDisposable>();
+    static readonly byte[] Image = new byte[5000];
+
+    static FlashingTests()
+    {
+        new Random(7).NextBytes(Image);
+    }
+
+    public void Dispose()
+    {
+        running.ForEach(r => r.Dispose());
+        Directory.Delete(dir, true);
+    }
+
+    Stubs.Device Device(uint version = 0x03010000, bool bootloader = true, int flash = 65536)
+    {
+        var d = new Stubs.Device { Version = version, Bootloader = bootloader, FlashSize = flash, ImageFile = Path.Combine(dir, "saved.bin") };
+        running.Add(d);
+        return d;
+    }
+
+    // a pty pair: the device's end and the flasher's
+    (string, string) Pty()
+    {
+        string a = Path.Combine(dir, "device"), b = Path.Combine(dir, "port");
+        var socat = Process.Start("socat", $"pty,raw,echo=0,link={a},ignoreeof pty,raw,echo=0,link={b},ignoreeof");
+        running.Add(new Disposer(() => socat.Kill()));
+        Assert.True(SpinWait.SpinUntil(() => File.Exists(a) && File.Exists(b), 5000));
+        return (a, b);
+    }
+
+    class Disposer : IDisposable
+    {
+        readonly Action action;
+        public Disposer(Action action) { this.action = action; }
+        public void Dispose() => action();
+    }
+
+    internal static (bool, string, List<int>) Flash(string[] args, byte[] image)
+    {
+        IFlasher flasher = new FlasherFactory().CreateFlasher(Example.Program.Find(args));
+        var remaining = new List<int>();
+        var done = new TaskCompletionSource<(bool, string)>();
+        flasher.OnProgress += (total, left) => remaining.Add(left);
+        flasher.OnCompeleted += (device, success, message) => done.TrySetResult((success, message));
+        flasher.Program(image);
+        Assert.True(done.Task.Wait(60000));
+        return (done.Task.Result.Item1, done.Task.Result.Item2, remaining);
+    }
+
+    internal void AssertFlashed(params string[] args)
+    {
+        var (success, message, remaining) = Flash(args, Image);
+        Assert.True(success, message);
+        Assert.Contains(0, remaining);
+        string saved = Path.Combine(dir, "saved.bin");
+        SpinWait.SpinUntil(() => File.Exists(saved) && new FileInfo(saved).Length == Image.Length, 5000);
+        Assert.Equal(Image, File.ReadAllBytes(saved));
+    }
+
+    [Fact]
+    public void FlashesV3OverIp()
+    {
+        Device().ServeUdp(5002);
+        AssertFlashed("ip", "1193046");
+    }
+
+    [Fact]
+    public void FlashesV2OverIp()
+    {
+        Device(0x02000000).ServeUdp(5002);
+        AssertFlashed("ip", "1193046");
+    }
+
+    [Fact]
+    public void FlashesV3OverUart()
+    {
+        var (device, port) = Pty();
+        Device().ServeUart(device);
+        AssertFlashed("uart", port);
+    }
+
+    [Fact]
+    public void ImageLargerThanFlashFailsWithTheDevicesError()
+    {
+        Device(flash: 2048).ServeUdp(5002);
+        var (success, message, _) = Flash(new[] { "ip", "1193046" }, Image);
+        Assert.False(success);
+        Assert.Contains("ERR_NOT_FIT", message);
+    }
+
+    [Fact]
+    public void DeviceInApplicationModeIsNotFound()
+    {
+        Device(bootloader: false).ServeUdp(5002);
+        DevDescr found = Example.Program.Find(new[] { "ip", "1193046" });
+        Assert.False(found.BLMode);
+        var e = Assert.Throws<FlasherException>(() => new FlasherFactory().WaitForBootloader(found, DevMediaType.IP));
+        Assert.StartsWith("Device not found", e.Message);
+    }
+
+    [Fact]
+    public void UnknownBootloaderVersionGivesNoFlasher()
+    {
+        Device(0x04000000).ServeUdp(5002);
+        Assert.Null(new FlasherFactory().CreateFlasher(Example.Program.Find(new[] { "ip", "1193046" })));
+    }
+}

@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Diagnostics;
 using System.IO;
+using System.Runtime.InteropServices;
 using System.Threading;
 using System.Threading.Tasks;
 using Xunit;
@@ -118,5 +119,19 @@ public class FlashingTests : IDisposable
     {
         Device(0x04000000).ServeUdp(5002);
         Assert.Null(new FlasherFactory().CreateFlasher(Example.Program.Find(new[] { "ip", "1193046" })));
+    }
+
+    // the stand-in libusb reads its devices from the process environment
+    [DllImport("libc")]
+    static extern int setenv(string name, string value, int overwrite);
+
+    [Theory]
+    [InlineData(0x03010000u)]
+    [InlineData(0x02000000u)]
+    public void FlashesOverUsb(uint version)
+    {
+        Device(version).ServeUdp(6002);
+        setenv("USB_STUB_DEVICES", "0483:5740:OTHER:6003;0483:5740:SN1:6002", 1);
+        AssertFlashed("usb", "0483", "5740", "SN1");
     }
 }

@@ -134,4 +134,28 @@ public class FlashingTests : IDisposable
         setenv("USB_STUB_DEVICES", "0483:5740:OTHER:6003;0483:5740:SN1:6002", 1);
         AssertFlashed("usb", "0483", "5740", "SN1");
     }
+
+    // the stand-in FTD2XX reads its cable from the process environment
+    void FtdiCable(int flash)
+    {
+        var (device, port) = Pty();
+        Device(flash: flash).ServeFtdi(device);
+        setenv("FTD2XX_SERIAL", "FT01", 1);
+        setenv("FTD2XX_PTY", port, 1);
+    }
+
+    [Fact]
+    public void FlashesThroughFtdiCable()
+    {
+        FtdiCable(65536);
+        AssertFlashed("ftdi", "FT01");
+    }
+
+    [Fact]
+    public void FtdiWritePastTheFlashFails()
+    {
+        FtdiCable(2048);
+        var (success, _, _) = Flash(new[] { "ftdi", "FT01" }, Image);
+        Assert.False(success);
+    }
 }

@@ -14,6 +14,7 @@ public class FlashingTests : IDisposable
 {
     readonly string dir = Directory.CreateTempSubdirectory().FullName;
     readonly List<IDisposable> running = new List<IDisposable>();
+    Process socat;
     static readonly byte[] Image = new byte[5000];
 
     static FlashingTests()
@@ -24,6 +25,7 @@ public class FlashingTests : IDisposable
     public void Dispose()
     {
         running.ForEach(r => r.Dispose());
+        socat?.Kill();
         Directory.Delete(dir, true);
     }
 
@@ -38,17 +40,9 @@ public class FlashingTests : IDisposable
     (string, string) Pty()
     {
         string a = Path.Combine(dir, "device"), b = Path.Combine(dir, "port");
-        var socat = Process.Start("socat", $"pty,raw,echo=0,link={a},ignoreeof pty,raw,echo=0,link={b},ignoreeof");
-        running.Add(new Disposer(() => socat.Kill()));
+        socat = Process.Start("socat", $"pty,raw,echo=0,link={a},ignoreeof pty,raw,echo=0,link={b},ignoreeof");
         Assert.True(SpinWait.SpinUntil(() => File.Exists(a) && File.Exists(b), 5000));
         return (a, b);
-    }
-
-    class Disposer : IDisposable
-    {
-        readonly Action action;
-        public Disposer(Action action) { this.action = action; }
-        public void Dispose() => action();
     }
 
     internal static (bool, string, List<int>) Flash(string[] args, byte[] image)

@@ -129,6 +129,27 @@ public class FlashingTests : IDisposable
         AssertFlashed("usb", "0483", "5740", "SN1");
     }
 
+    // a device unplugged before the flashing or during it: one completion, a failure
+    [Theory]
+    [InlineData(true)]
+    [InlineData(false)]
+    public void UsbDeviceGoneFailsOnce(bool beforeFlashing)
+    {
+        var device = Device();
+        device.ServeUdp(6002);
+        setenv("USB_STUB_DEVICES", "0483:5740:SN1:6002", 1);
+        IFlasher flasher = new FlasherFactory().CreateFlasher(Example.Program.Find(new[] { "usb", "0483", "5740", "SN1" }));
+        var completions = new List<bool>();
+        flasher.OnProgress += (total, left) => { if (left < total) device.Dispose(); };
+        flasher.OnCompeleted += (d, success, message) => completions.Add(success);
+        if (beforeFlashing)
+            device.Dispose();
+        flasher.Program(Image);
+        Assert.True(SpinWait.SpinUntil(() => completions.Count > 0, 20000));
+        Thread.Sleep(500);
+        Assert.Equal(new[] { false }, completions);
+    }
+
     // the stand-in FTD2XX reads its cable from the process environment
     void FtdiCable(int flash)
     {

@@ -38,7 +38,14 @@ namespace UsbDescriptorConnections
 
         public void Write(byte[] data)
         {
-            usb.send(data);
+            try
+            {
+                usb.send(data);
+            }
+            catch (CommException e)
+            {
+                throw new FlasherException(e.ToString());
+            }
         }
 
         public byte[] Read(int timeout)

@@ -60,8 +60,8 @@ namespace App.Flashing
                 {
                     result = FlashError.FE_SUCCESS;
                 }
-                ReportCompleted(FlashError.FE_SUCCESS, null);
-                return true;
+                ReportCompleted(result, null);
+                return result == FlashError.FE_SUCCESS;
             }
             catch (FlasherException ex)
             {
@@ -88,10 +88,9 @@ namespace App.Flashing
             {
                 result = Exchange(protocol.GetWritePreparePacket(device), ref offset);
             }
-            catch (Exception ex)
+            catch (Exception)
             {
                 result = FlashError.FE_WRITE_PREP_FAILED;
-                ReportCompleted(result, ex.Message);
                 return result;
             }
             return result;

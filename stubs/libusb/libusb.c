@@ -85,14 +85,20 @@ int libusb_claim_interface(struct handle *h, int iface) { return iface == 0 ? 0 
 
 int libusb_release_interface(struct handle *h, int iface) { return 0; }
 
-/* OUT 0x01: one datagram to the device; IN 0x81: its next datagram, within the timeout (0: none) */
+/* OUT 0x01: one datagram to the device, failing when no device takes it;
+   IN 0x81: its next datagram, within the timeout (0: none) */
 int libusb_bulk_transfer(struct handle *h, unsigned char endpoint, unsigned char *data, int length, int *transferred, unsigned timeout)
 {
 	struct pollfd p = { .fd = h->sock, .events = POLLIN };
+	int error = 0;
+	socklen_t size = sizeof error;
 	long n;
 	*transferred = 0;
-	if (endpoint == 0x01)
+	if (endpoint == 0x01) {
 		n = send(h->sock, data, length, 0);
+		if (n >= 0 && (getsockopt(h->sock, SOL_SOCKET, SO_ERROR, &error, &size) < 0 || error))
+			n = -1;
+	}
 	else if (endpoint != 0x81)
 		return LIBUSB_ERROR_INVALID_PARAM;
 	else if ((n = poll(&p, 1, timeout ? (int)timeout : -1)) == 0)

@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Diagnostics;
 using System.IO;
+using System.Linq;
 using System.Runtime.InteropServices;
 using System.Threading;
 using System.Threading.Tasks;
@@ -57,14 +58,16 @@ public class FlashingTests : IDisposable
         return (done.Task.Result.Item1, done.Task.Result.Item2, remaining);
     }
 
-    internal void AssertFlashed(params string[] args)
+    internal void AssertFlashed(params string[] args) => AssertFlashed(Image, Image, args);
+
+    internal void AssertFlashed(byte[] image, byte[] saved, string[] args)
     {
-        var (success, message, remaining) = Flash(args, Image);
+        var (success, message, remaining) = Flash(args, image);
         Assert.True(success, message);
         Assert.Contains(0, remaining);
-        string saved = Path.Combine(dir, "saved.bin");
-        SpinWait.SpinUntil(() => File.Exists(saved) && new FileInfo(saved).Length == Image.Length, 5000);
-        Assert.Equal(Image, File.ReadAllBytes(saved));
+        string file = Path.Combine(dir, "saved.bin");
+        SpinWait.SpinUntil(() => File.Exists(file) && new FileInfo(file).Length == saved.Length, 5000);
+        Assert.Equal(saved, File.ReadAllBytes(file));
     }
 
     [Fact]
@@ -150,27 +153,39 @@ public class FlashingTests : IDisposable
         Assert.Equal(new[] { false }, completions);
     }
 
-    // the stand-in FTD2XX reads its cable from the process environment
-    void FtdiCable(int flash)
+    // the stand-in FTD2XX reads its cable from the process environment; the device's end of it
+    string FtdiCable()
     {
         var (device, port) = Pty();
-        Device(flash: flash).ServeFtdi(device);
         setenv("FTD2XX_SERIAL", "FT01", 1);
         setenv("FTD2XX_PTY", port, 1);
+        return device;
     }
 
+    // whole blocks of eight bytes, the last one padded with zeros
     [Fact]
     public void FlashesThroughFtdiCable()
     {
-        FtdiCable(65536);
-        AssertFlashed("ftdi", "FT01");
+        Device().ServeFtdi(FtdiCable());
+        byte[] image = Image[..4997];
+        AssertFlashed(image, image.Concat(new byte[3]).ToArray(), new[] { "ftdi", "FT01" });
     }
 
     [Fact]
     public void FtdiWritePastTheFlashFails()
     {
-        FtdiCable(2048);
+        Device(flash: 2048).ServeFtdi(FtdiCable());
         var (success, _, _) = Flash(new[] { "ftdi", "FT01" }, Image);
         Assert.False(success);
+    }
+
+    // a switch to the bootloader that the device doesn't answer leaves the cable free for the next try
+    [Fact]
+    public void FtdiCableIsFreedAfterAnUnansweredSwitch()
+    {
+        string device = FtdiCable();
+        Assert.Throws<EFTDIException>(() => new FlasherFactory().CreateFlasher(Example.Program.Find(new[] { "ftdi", "FT01" })));
+        Device().ServeFtdi(device);
+        AssertFlashed("ftdi", "FT01");
     }
 }

@@ -293,12 +293,18 @@ namespace FtdiDriver
 			{
 				this.OpenDevice();
 			}
-			this.WriteString((string)FtdiDevice.GetResourceString(984));
-			FtdiDevice.Delay(100);
-			this.PurgeReceive();
-			this.WriteString((string)FtdiDevice.GetResourceString(812));
-			o = this.ReadResponseLine();
-			this.CloseDevice();
+			try
+			{
+				this.WriteString((string)FtdiDevice.GetResourceString(984));
+				FtdiDevice.Delay(100);
+				this.PurgeReceive();
+				this.WriteString((string)FtdiDevice.GetResourceString(812));
+				o = this.ReadResponseLine();
+			}
+			finally
+			{
+				this.CloseDevice();
+			}
 			if (FtdiDevice.StartsWithText(o, FtdiDevice.GetResourceString(1812)))
 			{
 				return true;

@@ -1,5 +1,6 @@
 /* Stand-in for FTDI's D2XX driver (FTD2XX), which can't be had here: one cable, whose serial number is
-   FTD2XX_SERIAL and whose serial line is the pty at FTD2XX_PTY. Only the FT_ functions the library calls. */
+   FTD2XX_SERIAL and whose serial line is the pty at FTD2XX_PTY, open to one handle at a time.
+   Only the FT_ functions the library calls. */
 #include <fcntl.h>
 #include <poll.h>
 #include <stdint.h>
@@ -13,6 +14,7 @@
 
 #define FT_OK 0
 #define FT_DEVICE_NOT_FOUND 2
+#define FT_DEVICE_NOT_OPENED 3
 #define FT_IO_ERROR 4
 #define FT_INVALID_PARAMETER 6
 #define FT_OPEN_BY_SERIAL_NUMBER 1
@@ -21,6 +23,8 @@
 #define FT_PURGE_RX 1
 
 struct cable { int fd; unsigned read_timeout; };
+
+static int opened;
 
 unsigned FT_ListDevices(void *arg1, void *arg2, unsigned flags)
 {
@@ -43,8 +47,11 @@ unsigned FT_OpenEx(void *arg, unsigned flags, void **handle)
 	int fd;
 	if (!(flags & FT_OPEN_BY_SERIAL_NUMBER) || !serial || !pty || strcmp(arg, serial) != 0)
 		return FT_DEVICE_NOT_FOUND;
+	if (opened)
+		return FT_DEVICE_NOT_OPENED;
 	if ((fd = open(pty, O_RDWR | O_NOCTTY)) < 0)
 		return FT_IO_ERROR;
+	opened = 1;
 	struct cable *c = calloc(1, sizeof *c);
 	c->fd = fd;
 	*handle = c;
@@ -55,6 +62,7 @@ unsigned FT_Close(struct cable *c)
 {
 	close(c->fd);
 	free(c);
+	opened = 0;
 	return FT_OK;
 }
 

@@ -165,6 +165,7 @@ namespace DeviceFlashing
                 return;
             }
             byte[] h = (byte[]) i.Clone();
+            Array.Resize(ref h, (h.Length + 7) & ~7);
             int Count = h.Length;
             int TransferCount = 0;
             bool Cancel = false;

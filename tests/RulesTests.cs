@@ -6,8 +6,6 @@ using System.Threading.Tasks;
 using DeviceFlashing2;
 using FlashErrors;
 using FlashProtocol;
-using kWjixYXSF5G4Cu2s9Q;
-using LL3QfcD0vb8PyDgwMh;
 using Xunit;
 using ZennoRix.Devices;
 using ZennoRix.Flashers;

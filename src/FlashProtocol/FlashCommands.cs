@@ -1,9 +1,8 @@
 using System;
 using ZennoRix.Flashers;
 using ZennoRix.Tools;
-using kWjixYXSF5G4Cu2s9Q;
+using FlashErrors;
 using ZennoRix.Devices;
-using C9Q84RjPUdvgp1vnBn;
 
 namespace FlashProtocol
 {
@@ -65,7 +64,7 @@ namespace FlashProtocol
         public object ParseResponse(DevDescr dd, FlashCommand command, byte[] answer)
         {
             FlashCommand cmd;
-            LL3QfcD0vb8PyDgwMh.FlashError status;
+            FlashError status;
             uint value;
             ResultWrite resW;
             ResultVersion resV;
@@ -82,10 +81,10 @@ namespace FlashProtocol
             }
 
             cmd = (FlashCommand)Convertor.ToUInt32(answer, 0);
-            status = (LL3QfcD0vb8PyDgwMh.FlashError)Convertor.ToUInt32(answer, 4);
+            status = (FlashError)Convertor.ToUInt32(answer, 4);
             value = Convertor.ToUInt32(answer, 8);
             if (cmd != command)
-                return LL3QfcD0vb8PyDgwMh.FlashError.FE_WRONG_CMD_RESPONSE;
+                return FlashError.FE_WRONG_CMD_RESPONSE;
 
             if (status != 0)
                 throw new FlasherException(LookupText(1956) + cmd.ToString() + LookupText(2008) + status.ToString() + LookupText(2016) + value.ToString() + LookupText(1232));

@@ -3,10 +3,11 @@ using ZennoRix.Devices;
 using ZennoRix.Tools;
 using ZennoRix.Flashers;
 using FlashErrors;
+using FlashProtocol;
 
 namespace DeviceFlashing2
 {
-    class FlashProtocol2 : C9Q84RjPUdvgp1vnBn.DeviceFlasher
+    class FlashProtocol2 : DeviceFlasher
     {
         protected enum FlashResult : int
         {
@@ -32,7 +33,7 @@ namespace DeviceFlashing2
             m_CRC.Init(CRCTool.CRCCode.CRC16);
         }
 
-        private byte[] SendReceiveCmd(kWjixYXSF5G4Cu2s9Q.FlashCommand op, DevDescr ddev)
+        private byte[] SendReceiveCmd(FlashCommand op, DevDescr ddev)
         {
             byte[] arr = new byte[10];
             Convertor.UInt32ToArray((uint)ddev.Serial, arr, 0);
@@ -47,16 +48,16 @@ namespace DeviceFlashing2
 
         public byte[] GetStartPacket(DevDescr ddev)
         {
-            return SendReceiveCmd(kWjixYXSF5G4Cu2s9Q.FlashCommand.Start, ddev);
+            return SendReceiveCmd(FlashCommand.Start, ddev);
         }
         public byte[] GetWritePreparePacket(DevDescr ddev)
         {
-            return SendReceiveCmd(kWjixYXSF5G4Cu2s9Q.FlashCommand.WritePrepare, ddev);
+            return SendReceiveCmd(FlashCommand.WritePrepare, ddev);
         }
 
         public byte[] GetVersionPacket(DevDescr ddev)
         {
-            return SendReceiveCmd(kWjixYXSF5G4Cu2s9Q.FlashCommand.Version, ddev);
+            return SendReceiveCmd(FlashCommand.Version, ddev);
         }
 
         public byte[] BuildWritePacket(DevDescr ddev, byte[] data, uint cmdOffset, int offset, bool fMaker7bit)
@@ -79,7 +80,7 @@ namespace DeviceFlashing2
             arr[(packetSize + 1)] = (byte)(crc >> 8);
             return arr;
         }
-        public object ParseResponse(DevDescr ddev, kWjixYXSF5G4Cu2s9Q.FlashCommand op, byte[] data)
+        public object ParseResponse(DevDescr ddev, FlashCommand op, byte[] data)
         {
             if (data.Length < 8)
             {
@@ -88,15 +89,15 @@ namespace DeviceFlashing2
             uint headSerial = (Convertor.ToUInt32(data, 0) & 0xFFFFFF);
             if (headSerial != ((uint)ddev.Serial & 0xFFFFFF))
             {
-                return (object)LL3QfcD0vb8PyDgwMh.FlashError.FE_ANOTHER_DEVICE;
+                return FlashError.FE_ANOTHER_DEVICE;
             }
             if ((DevTypes)data[3] != ddev.Type)
             {
-                return (object)LL3QfcD0vb8PyDgwMh.FlashError.FE_ANOTHER_DEVICE;
+                return FlashError.FE_ANOTHER_DEVICE;
             }
-            if (op != (kWjixYXSF5G4Cu2s9Q.FlashCommand)data[5])
+            if (op != (FlashCommand)data[5])
             {
-                return (object)LL3QfcD0vb8PyDgwMh.FlashError.FE_WRONG_CMD_RESPONSE;
+                return FlashError.FE_WRONG_CMD_RESPONSE;
             }
             FlashResult stateResp = (FlashResult)data[6];
             if (stateResp != FlashResult.Success)
@@ -119,18 +120,18 @@ namespace DeviceFlashing2
             Exception ex;
             switch (op)
             {
-                case kWjixYXSF5G4Cu2s9Q.FlashCommand.Version:
+                case FlashCommand.Version:
                     {
                         ResultVersion resultVersion = new ResultVersion();
                         resultVersion.version = new FlashVer(Convertor.ToUInt32(data, 8));
                         return resultVersion;
                     }
-                case kWjixYXSF5G4Cu2s9Q.FlashCommand.WritePrepare:
-                case kWjixYXSF5G4Cu2s9Q.FlashCommand.Start:
+                case FlashCommand.WritePrepare:
+                case FlashCommand.Start:
                     {
                         return null;
                     }
-                case kWjixYXSF5G4Cu2s9Q.FlashCommand.Write:
+                case FlashCommand.Write:
                     {
                         ResultWrite resultWrite = new ResultWrite();
                         resultWrite.next_offset = Convertor.ToUInt32(data, 8);

@@ -1,6 +1,5 @@
 using ZennoRix.Devices;
-using kWjixYXSF5G4Cu2s9Q;
-using C9Q84RjPUdvgp1vnBn;
+using FlashProtocol;
 
 namespace NullFlashCommands
 {

@@ -1,9 +1,7 @@
 using System;
-using C9Q84RjPUdvgp1vnBn;
+using FlashProtocol;
 using DeviceFlashing2;
 using FlashErrors;
-using kWjixYXSF5G4Cu2s9Q;
-using LL3QfcD0vb8PyDgwMh;
 using ZennoRix.Devices;
 using ZennoRix.Flashers;
 using Channels;

@@ -15,7 +15,6 @@ using UdpFlashLinks;
 using UsbConnections;
 using UsbDescriptorConnections;
 using Channels;
-using C9Q84RjPUdvgp1vnBn;
 
 namespace ZennoRix.Flashers
 {

@@ -1,5 +1,3 @@
-using System;
-using FtdiDriver;
 using ZennoRix.Flashers;
 
 namespace DeviceFlashing
@@ -9,21 +7,21 @@ namespace DeviceFlashing
     {
         public event FlasherProgress OnProgress
         {
-            add { ProgressHandler = Delegate.Combine((Delegate) (ProgressHandler), value); }
-            remove { ProgressHandler = Delegate.Remove((Delegate) (ProgressHandler), value); }
+            add { ProgressHandler += value; }
+            remove { ProgressHandler -= value; }
         }
 
         public event FlasherCompleted OnCompeleted
         {
-            add { Completed = Delegate.Combine((Delegate) (Completed), value); }
-            remove { Completed = Delegate.Remove((Delegate) (Completed), value); }
+            add { Completed += value; }
+            remove { Completed -= value; }
         }
 
         // one line: its length, four characters for each three bytes (zero-padded), then "\r"
         private void SendUuLine(byte[] data, uint offset, uint length)
         {
             byte[] line = new byte[2 + (length + 2) / 3 * 4];
-            line[0] = ConvertBcdByte(length);
+            line[0] = UuencodeChar(length);
             for (uint i = 0; i < length; i += 3)
             {
                 uint bits = (uint) (data[offset + i] << 16);
@@ -32,10 +30,10 @@ namespace DeviceFlashing
                 if (i + 2 < length)
                     bits |= data[offset + i + 2];
                 for (int k = 0; k < 4; k++)
-                    line[1 + i / 3 * 4 + k] = ConvertBcdByte(bits >> (18 - 6 * k));
+                    line[1 + i / 3 * 4 + k] = UuencodeChar(bits >> (18 - 6 * k));
             }
             line[line.Length - 1] = (byte) '\r';
-            ((FtdiDevice) (Transport)).WriteString(ByteToString(line));
+            Transport.WriteString(ByteToString(line));
         }
     }
 }

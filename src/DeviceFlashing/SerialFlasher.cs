@@ -9,14 +9,13 @@ namespace DeviceFlashing
     partial class SerialFlasher : IFlasher
     {
         internal delegate void LogCallback(string message);
-        internal delegate bool WriteChunkCallback(byte[] data);
 
-        object ProgressHandler;
-        object MessageHandler;
-        object Completed;
-        object SerDev;
-        object Transport;
-        object Backup;
+        FlasherProgress ProgressHandler;
+        LogCallback MessageHandler;
+        FlasherCompleted Completed;
+        DevDescr SerDev;
+        FtdiDevice Transport;
+        NullFlashCommandSet Backup;
         bool FlashStatus;
         bool FlashSucc;
         int BaseAddress;
@@ -27,34 +26,32 @@ namespace DeviceFlashing
             Backup = b;
             FlashSucc = true;
         }
-        public void Program(byte[] P)
+        public void Program(byte[] image)
         {
-            WriteChunkCallback fn = DownloadCode;
-            AsyncCallback fncb = Complete;
-            System.Threading.Tasks.Task.Run(() => fn(P)).ContinueWith(task => fncb(task));
+            System.Threading.Tasks.Task.Run(() => DownloadCode(image)).ContinueWith(task => Complete(task));
         }
-        private void Complete(IAsyncResult o)
+        private void Complete(IAsyncResult result)
         {
-            ((FtdiDevice) (Transport)).CloseDevice();
+            Transport.CloseDevice();
         }
-        private bool DownloadCode(byte[] i)
+        private bool DownloadCode(byte[] image)
         {
             try
             {
-                ((FtdiDevice) (Transport)).SetPendingText(((DevDescr) (SerDev)).SerialStr);
-                if (!((FtdiDevice) (Transport)).OpenDevice())
+                Transport.SetPendingText(SerDev.SerialStr);
+                if (!Transport.OpenDevice())
                 {
                     if (!ReferenceEquals(Completed, null))
                     {
-                        ((FlasherCompleted) (Completed)).Invoke((DevDescr) (SerDev), false, "Unable to open device.");
+                        Completed.Invoke(SerDev, false, "Unable to open device.");
                     }
                     return false;
                 }
                 StartFlash();
-                DownloadFile(i);
+                DownloadFile(image);
                 if (!ReferenceEquals(Completed, null))
                 {
-                    ((FlasherCompleted) (Completed)).Invoke((DevDescr) (SerDev), FlashStatus && FlashSucc, null);
+                    Completed.Invoke(SerDev, FlashStatus && FlashSucc, null);
                 }
                 return true;
             }
@@ -62,7 +59,7 @@ namespace DeviceFlashing
             {
                 if (!ReferenceEquals(Completed, null))
                 {
-                    ((FlasherCompleted) (Completed)).Invoke((DevDescr) (SerDev), false, ((Exception) (fe)).Message);
+                    Completed.Invoke(SerDev, false, fe.Message);
                 }
                 return false;
             }
@@ -72,8 +69,8 @@ namespace DeviceFlashing
             string ReceivedData;
             try
             {
-                ((FtdiDevice) (Transport)).PurgeReceive();
-                ((FtdiDevice) (Transport)).WriteString("+++");
+                Transport.PurgeReceive();
+                Transport.WriteString("+++");
                 ReceivedData = ReceiveString();
                 try
                 {
@@ -84,11 +81,11 @@ namespace DeviceFlashing
                 }
                 if (ReceivedData.StartsWith("ST$"))
                 {
-                    ((FtdiDevice) (Transport)).PurgeReceive();
-                    ((FtdiDevice) (Transport)).WriteString("\r");
+                    Transport.PurgeReceive();
+                    Transport.WriteString("\r");
                     const int Delay = 500;
                     System.Threading.Thread.Sleep(Delay);
-                    ((FtdiDevice) (Transport)).WriteString("+++");
+                    Transport.WriteString("+++");
                     ReceivedData = ReceiveString();
                     try
                     {
@@ -102,7 +99,7 @@ namespace DeviceFlashing
                     FlashStatus = true;
                 else
                 {
-                    CloseHandle();
+                    FlashAborted_Msg();
                     FlashStatus = false;
                 }
                 if (!ConnectFlash())
@@ -112,21 +109,21 @@ namespace DeviceFlashing
             }
             catch (Exception e)
             {
-                ((FtdiDevice) (Transport)).CloseDevice();
+                Transport.CloseDevice();
                 FlashStatus = false;
                 if (!ReferenceEquals(MessageHandler, null))
                 {
-                    ((LogCallback) (MessageHandler)).Invoke((string) (e.Message));
+                    MessageHandler.Invoke(e.Message);
                 }
             }
         }
         private bool ConnectFlash()
         {
             string ReceivedData = "";
-            ((FtdiDevice) (Transport)).WriteString("AT$\r");
+            Transport.WriteString("AT$\r");
             if ((ReceivedData = ReceiveString()) != ">")
             {
-                ProcessData(ReceivedData);
+                Answer_Msg(ReceivedData);
                 return false;
             }
             return true;
@@ -135,38 +132,38 @@ namespace DeviceFlashing
         {
             if (!ReferenceEquals(MessageHandler, null))
             {
-                ((LogCallback) (MessageHandler)).Invoke((string) ("Flashing Fail."));
+                MessageHandler.Invoke("Flashing Fail.");
             }
         }
-        private void CloseHandle()
+        private void FlashAborted_Msg()
         {
             if (!ReferenceEquals(MessageHandler, null))
             {
-                ((LogCallback) (MessageHandler)).Invoke((string) ("Flashing Process Aborted."));
+                MessageHandler.Invoke("Flashing Process Aborted.");
             }
         }
-        private void ProcessData(string Parse)
+        private void Answer_Msg(string Answer)
         {
             if (!ReferenceEquals(MessageHandler, null))
             {
-                ((LogCallback) (MessageHandler)).Invoke((string) ("Flasher->" + Parse + "\r\n"));
+                MessageHandler.Invoke("Flasher->" + Answer + "\r\n");
             }
         }
-        private void DownloadFile(byte[] i)
+        private void DownloadFile(byte[] image)
         {
-            ((FtdiDevice) (Transport)).SetPendingText(((DevDescr) (SerDev)).SerialStr);
-            bool WasOpen = ((FtdiDevice) (Transport)).IsOpen();
+            Transport.SetPendingText(SerDev.SerialStr);
+            bool WasOpen = Transport.IsOpen();
             if (!WasOpen)
-                ((FtdiDevice) (Transport)).OpenDevice();
+                Transport.OpenDevice();
             if (!FlashStatus)
             {
                 if (WasOpen)
-                    ((FtdiDevice) (Transport)).CloseDevice();
+                    Transport.CloseDevice();
                 return;
             }
-            byte[] h = (byte[]) i.Clone();
-            Array.Resize(ref h, (h.Length + 7) & ~7);
-            int Count = h.Length;
+            byte[] padded = (byte[]) image.Clone();
+            Array.Resize(ref padded, (padded.Length + 7) & ~7);
+            int Count = padded.Length;
             int TransferCount = 0;
             bool Cancel = false;
             try
@@ -177,35 +174,35 @@ namespace DeviceFlashing
                     {
                         if (!ReferenceEquals(ProgressHandler, null))
                         {
-                            ((FlasherProgress) (ProgressHandler)).Invoke(h.Length, Count);
+                            ProgressHandler.Invoke(padded.Length, Count);
                         }
                         int BytesPerPacket = Count > 1024 ? 1024 : Count & 0x7FFFFFF8;
-                        Cancel = !SendData((uint) (BaseAddress + TransferCount), h, TransferCount, BytesPerPacket);
+                        Cancel = !SendData((uint) (BaseAddress + TransferCount), padded, TransferCount, BytesPerPacket);
                         Count -= BytesPerPacket;
                         TransferCount += BytesPerPacket;
                     }
                     if (!ReferenceEquals(ProgressHandler, null))
                     {
-                        ((FlasherProgress) (ProgressHandler)).Invoke(h.Length, 0);
+                        ProgressHandler.Invoke(padded.Length, 0);
                     }
-                    ((FtdiDevice) (Transport)).WriteString("AT%BM=1\r");
+                    Transport.WriteString("AT%BM=1\r");
                 }
                 catch (Exception e)
                 {
                     Cancel = true;
                     if (!ReferenceEquals(MessageHandler, null))
                     {
-                        ((LogCallback) (MessageHandler)).Invoke((string) ("Flasher Exception:" + (e.Message)));
+                        MessageHandler.Invoke("Flasher Exception:" + e.Message);
                     }
                 }
             }
             finally
             {
                 if (WasOpen)
-                    ((FtdiDevice) (Transport)).CloseDevice();
+                    Transport.CloseDevice();
                 if (!ReferenceEquals(ProgressHandler, null))
                 {
-                    ((FlasherProgress) (ProgressHandler)).Invoke(h.Length, h.Length);
+                    ProgressHandler.Invoke(padded.Length, padded.Length);
                 }
                 FlashSucc = !Cancel;
             }
@@ -213,21 +210,21 @@ namespace DeviceFlashing
         private bool SendData(uint Addr, byte[] Data, int Offset, int Length)
         {
             string ReceivedData = "";
-            ((FtdiDevice) (Transport)).WriteString("AT%BW0x" + Addr.ToString("X") + "," + Length.ToString() + "\r");
+            Transport.WriteString("AT%BW0x" + Addr.ToString("X") + "," + Length.ToString() + "\r");
             if ((ReceivedData = ReceiveString()) != ">")
             {
-                ProcessData(ReceivedData);
+                Answer_Msg(ReceivedData);
                 return false;
             }
             int Retry = 3;
             do
             {
-                CheckSum(Data, Offset, Length);
+                SendUuLines(Data, Offset, Length);
                 ReceivedData = ReceiveString();
             } while (ReceivedData == "RESEND" && --Retry != 0);
             return ReceivedData == "OK";
         }
-        private void CheckSum(Byte[] Data, int offset, int len)
+        private void SendUuLines(Byte[] Data, int offset, int len)
         {
             uint ck = 0;
             uint bcnt = (uint) (len);
@@ -238,10 +235,10 @@ namespace DeviceFlashing
                 if (bcnt > 45)
                     bk = 45;
                 else
-                    bk = (uint) (bcnt);
+                    bk = bcnt;
                 for (uint j = 0; j < bk; j++)
                 {
-                    CheckSumcnt = CheckSumcnt + (uint) (Data[offset + (45 * ck + j)]);
+                    CheckSumcnt = CheckSumcnt + Data[offset + (45 * ck + j)];
                 }
                 SendUuLine(Data, (uint) (offset + 45 * ck), bk);
                 bcnt = bcnt - bk;
@@ -255,18 +252,18 @@ namespace DeviceFlashing
         }
         private void SendCheckSum(uint Sum)
         {
-            ((FtdiDevice) (Transport)).WriteString(Sum.ToString() + "\r");
+            Transport.WriteString(Sum.ToString() + "\r");
         }
-        private byte ConvertBcdByte(uint num)
+        private byte UuencodeChar(uint num)
         {
             num &= 0x3F;
-            if ((num) == 0)
+            if (num == 0)
             {
                 return 0x60;
             }
             else
             {
-                return Convert.ToByte(Convert.ToByte(Convert.ToString(num)) + 32);
+                return (byte) (num + 32);
             }
         }
         private string FilterString(String sString)
@@ -277,7 +274,7 @@ namespace DeviceFlashing
         private string ReceiveString()
         {
             string sBuffer;
-            if (!((FtdiDevice) (Transport)).ReadLine(out sBuffer))
+            if (!Transport.ReadLine(out sBuffer))
             {
                 FlashFail_Msg();
             }

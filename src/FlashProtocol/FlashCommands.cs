@@ -18,7 +18,7 @@ namespace FlashProtocol
 
         private static string LookupText(int id)
         {
-            return (string)ResourceHost.StringResources.GetString(id);
+            return ResourceHost.StringResources.GetString(id);
         }
 
         // Methods
@@ -45,7 +45,7 @@ namespace FlashProtocol
 
             packet_length = 12;
             packet = new byte[packet_length + length];
-            Convertor.UInt32ToArray(2, packet, 0);
+            Convertor.UInt32ToArray((uint)FlashCommand.Write, packet, 0);
             Convertor.UInt32ToArray(start_offset, packet, 4);
             Array.Copy(buf, start_offset, packet, packet_length, length);
             crc = (uint)CRCHandler.crctablefast(packet, packet_length, length);

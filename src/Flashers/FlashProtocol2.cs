@@ -33,7 +33,7 @@ namespace DeviceFlashing2
             m_CRC.Init(CRCTool.CRCCode.CRC16);
         }
 
-        private byte[] SendReceiveCmd(FlashCommand op, DevDescr ddev)
+        private byte[] BuildCommandPacket(FlashCommand op, DevDescr ddev)
         {
             byte[] arr = new byte[10];
             Convertor.UInt32ToArray((uint)ddev.Serial, arr, 0);
@@ -48,33 +48,33 @@ namespace DeviceFlashing2
 
         public byte[] GetStartPacket(DevDescr ddev)
         {
-            return SendReceiveCmd(FlashCommand.Start, ddev);
+            return BuildCommandPacket(FlashCommand.Start, ddev);
         }
         public byte[] GetWritePreparePacket(DevDescr ddev)
         {
-            return SendReceiveCmd(FlashCommand.WritePrepare, ddev);
+            return BuildCommandPacket(FlashCommand.WritePrepare, ddev);
         }
 
         public byte[] GetVersionPacket(DevDescr ddev)
         {
-            return SendReceiveCmd(FlashCommand.Version, ddev);
+            return BuildCommandPacket(FlashCommand.Version, ddev);
         }
 
-        public byte[] BuildWritePacket(DevDescr ddev, byte[] data, uint cmdOffset, int offset, bool fMaker7bit)
+        public byte[] BuildWritePacket(DevDescr ddev, byte[] data, uint cmdOffset, int length, bool isLast)
         {
-            ushort packetSize = (ushort)(offset + 12);
+            ushort packetSize = (ushort)(length + 12);
             byte[] arr = new byte[packetSize + 2];
             Convertor.UInt32ToArray((uint)ddev.Serial, arr, 0);
             arr[3] = (byte)ddev.Type;
             Convertor.UInt16ToArray(packetSize, arr, 4);
-            arr[6] = 2;
+            arr[6] = (byte)FlashCommand.Write;
             Convertor.UInt32ToArray(cmdOffset, arr, 8);
             arr[11] = 0;
-            if (fMaker7bit)
+            if (isLast)
             {
                 arr[11] |= 1;
             }
-            Array.Copy(data, cmdOffset, arr, 12, offset);
+            Array.Copy(data, cmdOffset, arr, 12, length);
             ulong crc = m_CRC.crctablefast(arr, packetSize);
             arr[packetSize] = (byte)crc;
             arr[(packetSize + 1)] = (byte)(crc >> 8);
@@ -117,7 +117,6 @@ namespace DeviceFlashing2
                 }
                 throw new FlasherFailure();
             }
-            Exception ex;
             switch (op)
             {
                 case FlashCommand.Version:
@@ -139,8 +138,7 @@ namespace DeviceFlashing2
                     }
                 default:
                     {
-                        ex = new FlasherException("internal error");
-                        throw ex;
+                        throw new FlasherException("internal error");
                     }
             }
         }

@@ -10,8 +10,6 @@ namespace App.Flashing
 {
     internal class FlashWorker : IFlasher
     {
-        private delegate bool WriteDelegate(byte[] firmware);
-
         private DevDescr device;
         private CommChannel channel;
         private DeviceFlasher protocol;
@@ -30,9 +28,7 @@ namespace App.Flashing
 
         public void Program(byte[] firmware)
         {
-            WriteDelegate write = new WriteDelegate(Write);
-            AsyncCallback callback = new AsyncCallback(OnWriteFinished);
-            System.Threading.Tasks.Task.Run(() => write(firmware)).ContinueWith(task => callback(task));
+            System.Threading.Tasks.Task.Run(() => Write(firmware)).ContinueWith(task => OnWriteFinished(task));
         }
 
         private bool Write(byte[] firmware)
@@ -44,13 +40,13 @@ namespace App.Flashing
                 result = PrepareWrite();
                 if (result != FlashError.FE_SUCCESS)
                 {
-                    ReportCompleted(result, (string)ResourceHost.StringResources.GetString(0));
+                    ReportCompleted(result, ResourceHost.StringResources.GetString(0));
                     return false;
                 }
                 result = WriteData(firmware);
                 if (result != FlashError.FE_SUCCESS)
                 {
-                    ReportCompleted(result, (string)ResourceHost.StringResources.GetString(84));
+                    ReportCompleted(result, ResourceHost.StringResources.GetString(84));
                     return false;
                 }
                 result = SendStart();

@@ -54,7 +54,7 @@ namespace UdpDeviceLinks {
 			try {
 				comm.Client.ReceiveTimeout = timeout;
 				IPEndPoint response_ep = new IPEndPoint(IPAddress.Any, 5002);
-				byte[] receive_data = (byte[])pc.parse(comm.Receive(ref response_ep));
+				byte[] receive_data = pc.parse(comm.Receive(ref response_ep));
 
 				if(receive_data == null)
 					throw new CommTimeoutException();

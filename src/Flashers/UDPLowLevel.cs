@@ -28,7 +28,7 @@ namespace UdpFlashLinks {
 		public byte[] Read(int timeout) {
 			_comm.read_timeout = timeout;
 			try {
-				byte[] rx_buf = (byte[]) _comm.read();
+				byte[] rx_buf = _comm.read();
 				if(rx_buf!=null) {
 					return rx_buf;
 				} else

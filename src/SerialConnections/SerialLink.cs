@@ -83,7 +83,7 @@ namespace SerialConnections
 
                 Array.Copy(buffer, data, received);
 
-                byte[] packet = (byte[])packetChecker.parse(data);
+                byte[] packet = packetChecker.parse(data);
 
                 if (packet != null)
                     return packet;

@@ -50,7 +50,7 @@ namespace UsbConnections
             usb.read_timeout = timeout;
             try
             {
-                byte[] packet = (byte[])usb.read();
+                byte[] packet = usb.read();
 
                 if (packet != null)
                     return packet;

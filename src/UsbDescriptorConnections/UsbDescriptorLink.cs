@@ -53,7 +53,7 @@ namespace UsbDescriptorConnections
             usb.read_timeout = timeout;
             try
             {
-                byte[] packet = (byte[])usb.read();
+                byte[] packet = usb.read();
 
                 if (packet != null)
                     return packet;

@@ -41,7 +41,7 @@ namespace ZennoRix.Communication
             }
         }
 
-        public object read()
+        public byte[] read()
         {
             IPEndPoint from = null;
             client.Client.ReceiveTimeout = read_timeout;

@@ -104,7 +104,7 @@ namespace ZennoRix.Communication
                 throw new CommException("USB write failed: " + result);
         }
 
-        public object read()
+        public byte[] read()
         {
             byte[] data = new byte[4096];
             int received;

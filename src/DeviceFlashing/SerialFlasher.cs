@@ -38,7 +38,7 @@ namespace DeviceFlashing
         {
             try
             {
-                Transport.SetPendingText(SerDev.SerialStr);
+                Transport.SetSerialNumber(SerDev.SerialStr);
                 if (!Transport.OpenDevice())
                 {
                     if (!ReferenceEquals(Completed, null))
@@ -151,7 +151,7 @@ namespace DeviceFlashing
         }
         private void DownloadFile(byte[] image)
         {
-            Transport.SetPendingText(SerDev.SerialStr);
+            Transport.SetSerialNumber(SerDev.SerialStr);
             bool WasOpen = Transport.IsOpen();
             if (!WasOpen)
                 Transport.OpenDevice();

@@ -10,7 +10,7 @@ namespace FtdiDriver
 
 		private object deviceSerials;
 
-		private object pendingText;
+		private string serialNumber;
 		[System.Runtime.InteropServices.DllImport("FTD2XX.dll", EntryPoint = "FT_ListDevices", CallingConvention = System.Runtime.InteropServices.CallingConvention.StdCall)]
 		private static extern uint FT_ListDevices(uint a, void* b, uint c);
 		[System.Runtime.InteropServices.DllImport("FTD2XX.dll", EntryPoint = "FT_ListDevices", CallingConvention = System.Runtime.InteropServices.CallingConvention.StdCall)]
@@ -45,15 +45,15 @@ namespace FtdiDriver
 		}
 
 		[System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
-		public void SetPendingFromLookup(string o)
+		public void SetSerialNumberFromLookup(string entry)
 		{
-			this.pendingText = this.LookupEntry(o);
+			this.serialNumber = this.LookupEntry(entry);
 		}
 
 		[System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
-		public void SetPendingText(string o)
+		public void SetSerialNumber(string serial)
 		{
-			this.pendingText = o;
+			this.serialNumber = serial;
 		}
 
 		[System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
@@ -69,19 +69,19 @@ namespace FtdiDriver
 		}
 
 		[System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
-		private string FormatEntry(string o, string s)
+		private string FormatEntry(string name, string serial)
 		{
-			return (string)FtdiDevice.ConcatStrings(o, FtdiDevice.GetResourceString(1224), s, FtdiDevice.GetResourceString(1232));
+			return (string)FtdiDevice.ConcatStrings(name, FtdiDevice.GetResourceString(1224), serial, FtdiDevice.GetResourceString(1232));
 		}
 
 		[System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
-		private string LookupEntry(string o)
+		private string LookupEntry(string entry)
 		{
 			int i = 0;
 			while (i < ((System.Array)this.deviceNames).Length)
 			{
 				string text = this.FormatEntry((string)((object[])this.deviceNames)[i], (string)((object[])this.deviceSerials)[i]);
-				if (FtdiDevice.StringsEqual(text, o))
+				if (FtdiDevice.StringsEqual(text, entry))
 				{
 					return (string)((object[])this.deviceSerials)[i];
 				}
@@ -90,7 +90,6 @@ namespace FtdiDriver
 			return "";
 		}
 
-		[System.Runtime.CompilerServices.SpecialName]
 		[System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
 		public bool IsOpen()
 		{
@@ -106,11 +105,11 @@ namespace FtdiDriver
 			}
 			System.IntPtr intPtr = FtdiDevice.AllocateUnmanaged(64);
 			byte* ptr = (byte*)intPtr.ToPointer();
-			for (int i = 0; i < FtdiDevice.GetLength(this.pendingText); i++)
+			for (int i = 0; i < FtdiDevice.GetLength(this.serialNumber); i++)
 			{
-				ptr[i] = (byte)((char[])FtdiDevice.ToCharArray2(this.pendingText))[i];
+				ptr[i] = (byte)((char[])FtdiDevice.ToCharArray(this.serialNumber))[i];
 			}
-			ptr[FtdiDevice.GetLength(this.pendingText)] = 0;
+			ptr[FtdiDevice.GetLength(this.serialNumber)] = 0;
 			void* pvDevice = default(void*);
 			uint num = FtdiDevice.FT_OpenEx(ptr, 1073741825u, &pvDevice);
 			if (num == 0)
@@ -150,13 +149,13 @@ namespace FtdiDriver
 		}
 
 		[System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
-		public void SetReadTimeout(int o)
+		public void SetReadTimeout(int timeout)
 		{
 			if (this.device.Handle == null)
 			{
 				throw new ZennoRix.Flashers.EFTDIException((string)FtdiDevice.GetResourceString(1334));
 			}
-			if (FtdiDevice.FT_SetTimeouts(this.device.Handle, (uint)o, 50u) != 0)
+			if (FtdiDevice.FT_SetTimeouts(this.device.Handle, (uint)timeout, 50u) != 0)
 			{
 				throw new ZennoRix.Flashers.EFTDIException((string)FtdiDevice.GetResourceString(1238));
 			}
@@ -189,9 +188,9 @@ namespace FtdiDriver
 		}
 
 		[System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
-		public bool ReadLine(out string o)
+		public bool ReadLine(out string line)
 		{
-			o = "";
+			line = "";
 			while (true)
 			{
 				char c = this.ReadChar();
@@ -201,7 +200,7 @@ namespace FtdiDriver
 				}
 				if (c != '\r')
 				{
-					o = (string)FtdiDevice.AppendString(o, (object)c);
+					line = (string)FtdiDevice.AppendString(line, (object)c);
 					continue;
 				}
 				break;
@@ -238,33 +237,33 @@ namespace FtdiDriver
 		[System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
 		private string ReadResponseLine()
 		{
-			string o = default(string);
-			if (this.ReadLine(out o))
+			string line;
+			if (this.ReadLine(out line))
 			{
-				return this.CleanLine(o);
+				return this.CleanLine(line);
 			}
 			throw new ZennoRix.Flashers.FlasherException((string)FtdiDevice.GetResourceString(1608));
 		}
 
 		[System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
-		private string CleanLine(string o)
+		private string CleanLine(string line)
 		{
-			o = (string)FtdiDevice.ReplaceText(o, FtdiDevice.GetResourceString(984), "");
-			return (string)FtdiDevice.ReplaceText(o, FtdiDevice.GetResourceString(1218), "");
+			line = (string)FtdiDevice.ReplaceText(line, FtdiDevice.GetResourceString(984), "");
+			return (string)FtdiDevice.ReplaceText(line, FtdiDevice.GetResourceString(1218), "");
 		}
 
 		[System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
-		public void WriteString(string o)
+		public void WriteString(string text)
 		{
 			if (this.device.Handle == null)
 			{
 				throw new ZennoRix.Flashers.EFTDIException((string)FtdiDevice.GetResourceString(1700));
 			}
-			System.IntPtr intPtr = FtdiDevice.AllocateUnmanaged(FtdiDevice.GetLength(o));
+			System.IntPtr intPtr = FtdiDevice.AllocateUnmanaged(FtdiDevice.GetLength(text));
 			try
 			{
 				byte* ptr = (byte*)intPtr.ToPointer();
-				char[] array = (char[])FtdiDevice.ToCharArray2(o);
+				char[] array = (char[])FtdiDevice.ToCharArray(text);
 				for (int i = 0; i < array.Length; i++)
 				{
 					ptr[i] = (byte)array[i];
@@ -288,7 +287,7 @@ namespace FtdiDriver
 		[System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
 		public bool ProgramDevice()
 		{
-			string o = "";
+			string answer = "";
 			if (!this.IsOpen())
 			{
 				this.OpenDevice();
@@ -299,13 +298,13 @@ namespace FtdiDriver
 				FtdiDevice.Delay(100);
 				this.PurgeReceive();
 				this.WriteString((string)FtdiDevice.GetResourceString(812));
-				o = this.ReadResponseLine();
+				answer = this.ReadResponseLine();
 			}
 			finally
 			{
 				this.CloseDevice();
 			}
-			if (FtdiDevice.StartsWithText(o, FtdiDevice.GetResourceString(1812)))
+			if (FtdiDevice.StartsWithText(answer, FtdiDevice.GetResourceString(1812)))
 			{
 				return true;
 			}
@@ -313,13 +312,13 @@ namespace FtdiDriver
 		}
 
 		[System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
-		public byte[] Read(int o)
+		public byte[] Read(int timeout)
 		{
 			return null;
 		}
 
 		[System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
-		public void Write(byte[] o)
+		public void Write(byte[] data)
 		{
 		}
 
@@ -348,7 +347,7 @@ namespace FtdiDriver
 		}
 
 		[System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
-		internal static object ToCharArray2(object o)
+		internal static object ToCharArray(object o)
 		{
 			return ((string)o).ToCharArray();
 		}

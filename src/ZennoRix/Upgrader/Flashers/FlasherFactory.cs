@@ -197,7 +197,7 @@ namespace ZennoRix.Flashers
 						{
 							// switch ftdi device to bootloader mode
 							FtdiDevice l_ftdi = new FtdiDevice();
-							l_ftdi.SetPendingText(l_descr.SerialStr);
+							l_ftdi.SetSerialNumber(l_descr.SerialStr);
 
 							if (l_ftdi.ProgramDevice())
 							{
